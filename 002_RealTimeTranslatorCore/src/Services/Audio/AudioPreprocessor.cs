@@ -1,0 +1,3 @@
+using RealTimeTranslator.Core.Models;
+
+namespace RealTimeTranslator.Core.Services.Audio;
