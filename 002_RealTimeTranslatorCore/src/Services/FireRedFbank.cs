@@ -38,6 +38,65 @@ internal sealed class FireRedFbank
     private readonly float[] _sines = new float[SpectrumSize];
     private readonly int[] _reversedIndices = new int[FftSize];
 
+    internal FireRedFbank(string cmvnPath)
+    {
+        // Povey window: (0.5 - 0.5 cos(2 pi n / (N - 1)))^0.85 over the 400-sample frame.
+        for (var n = 0; n < WindowSize; n++)
+        {
+            _window[n] = MathF.Pow(0.5f - 0.5f * MathF.Cos(2 * MathF.PI * n / (WindowSize - 1)), 0.85f);
+        }
+
+        // Triangular mel bins spaced evenly on MelScale between 20 Hz and the 8 kHz Nyquist
+        // frequency, sampled at the centre frequency of each of the 256 FFT bins below Nyquist.
+        var melLow = MelScale(20f);
+        var melDelta = (MelScale(8000f) - melLow) / (FeatureSize + 1);
+        var binWidth = 16000f / FftSize;
+        for (var bin = 0; bin < FeatureSize; bin++)
+        {
+            var left = melLow + bin * melDelta;
+            var center = left + melDelta;
+            var right = center + melDelta;
+            _melStarts[bin] = SpectrumSize;
+            for (var freq = 0; freq < SpectrumSize; freq++)
+            {
+                var mel = MelScale(binWidth * freq);
+                if (mel <= left || mel >= right)
+                {
+                    continue;
+                }
+
+                _melWeights[bin * SpectrumSize + freq] = mel <= center
+                    ? (mel - left) / (center - left)
+                    : (right - mel) / (right - center);
+                _melStarts[bin] = Math.Min(_melStarts[bin], freq);
+                _melEnds[bin] = freq + 1;
+            }
+
+            _melStarts[bin] = Math.Min(_melStarts[bin], _melEnds[bin]);
+        }
+
+        // Twiddles of the forward transform, e^(-2 pi i k / 512), for k below 256.
+        for (var k = 0; k < SpectrumSize; k++)
+        {
+            _cosines[k] = MathF.Cos(2 * MathF.PI * k / FftSize);
+            _sines[k] = -MathF.Sin(2 * MathF.PI * k / FftSize);
+        }
+
+        // 9-bit bit reversal for the 512-point radix-2 transform.
+        for (var i = 0; i < FftSize; i++)
+        {
+            var reversed = 0;
+            for (var bit = 0; bit < 9; bit++)
+            {
+                reversed |= ((i >> bit) & 1) << (8 - bit);
+            }
+
+            _reversedIndices[i] = reversed;
+        }
+
+        ReadCmvn(cmvnPath);
+    }
+
     internal int ExtractFrames(ReadOnlySpan<float> samples, Span<float> features)
     {
         if (samples.Length > MaxInputSamples)

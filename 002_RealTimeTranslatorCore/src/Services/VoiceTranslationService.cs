@@ -34,7 +34,7 @@ public sealed class VoiceTranslationService : IVoiceTranslationService, IAsyncDi
     private VoiceTranslationSettings _settings = new();
     private OpenAIRealtimeSettings _connectionSettings = new();
     private VoiceTranslationService.MicrophoneVadGate? _voiceVad;
-    private int _mode = (int)VoiceSendMode.Disabled;
+    private int _mode = (int)VoiceSendMode.Muted;
     private int _monitoring;
     private long _monitorSessionId;
     private bool _monitorStarting;
@@ -416,7 +416,7 @@ public sealed class VoiceTranslationService : IVoiceTranslationService, IAsyncDi
                         // happened while this frame was being processed, and its audio must not
                         // reach the new route.
                         if (epoch != _epoch || State != VoiceTranslationState.Running) continue;
-                        if (Mode == VoiceSendMode.Monitor)
+                        if (Mode == VoiceSendMode.Original)
                         {
                             // The pending monitor output is dropped when the key is released, so
                             // speech that was queued stops at once instead of playing out.
@@ -587,7 +587,7 @@ public sealed class VoiceTranslationService : IVoiceTranslationService, IAsyncDi
         {
             _sessionRefreshTimer?.Dispose();
             _sessionRefreshTimer = null;
-            _mode = (int)VoiceSendMode.Disabled;
+            _mode = (int)VoiceSendMode.Muted;
             _epoch++;
             _outputLevel = 0;
             _audio.ClearOutput();

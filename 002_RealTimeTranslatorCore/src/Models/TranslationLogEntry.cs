@@ -1,0 +1,8 @@
+namespace RealTimeTranslator.Core.Models;
+
+/// <summary>
+/// 翻訳ログの 1 件を表します。
+/// </summary>
+public sealed class TranslationLogEntry
+{
+}
