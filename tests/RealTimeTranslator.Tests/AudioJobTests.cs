@@ -1,0 +1,48 @@
+using RealTimeTranslator.Core.Models;
+using RealTimeTranslator.Core.Services;
+
+namespace RealTimeTranslator.Tests;
+
+[Collection(nameof(StandInDevices))]
+public sealed class AudioJobTests
+{
+    [Fact]
+    public void DeviceListsOfferThePhysicalMicrophoneTheWaveLinkChannelAndTheHeadphones()
+    {
+        var audio = new VoiceAudioService();
+        var playback = new VoicePlaybackService();
+
+        Assert.Equal([StandInDevices.Microphone], audio.GetMicrophones().Select(device => device.Id));
+        var output = Assert.Single(audio.GetOutputs());
+        Assert.Equal((StandInDevices.WaveLinkAux1, true), (output.Id, output.IsWaveLink));
+        Assert.Equal([StandInDevices.Headphones], playback.GetOutputs().Select(device => device.Id));
+    }
+
+    [Fact]
+    public async Task OriginalModeSendsTheMicrophoneToTheChannelScaledByTheOutputGain()
+    {
+        StandInDevices.WriteMicrophone(StandInDevices.Tone(48000, 0.6, 0.5f), 48000);
+        await using var audio = new VoiceAudioService();
+        await using var service = new VoiceTranslationService(audio, () => throw new InvalidOperationException());
+        var settings = new VoiceTranslationSettings
+        {
+            InputDeviceId = StandInDevices.Microphone,
+            OutputDeviceId = StandInDevices.WaveLinkAux1,
+            Mode = VoiceSendMode.Original,
+            PushToTalkEnabled = false,
+            OutputGainDb = -6,
+        };
+
+        await service.StartAsync(settings, new OpenAIRealtimeSettings(), TestContext.Current.CancellationToken);
+        Assert.Equal(VoiceTranslationState.Running, service.State);
+        await Task.Delay(1200, TestContext.Current.CancellationToken);
+        await service.StopAsync();
+
+        Assert.Equal(VoiceTranslationState.Stopped, service.State);
+        var written = StandInDevices.ReadOutput("wave-link-aux-1.wav");
+        var loud = written.Count(sample => Math.Abs(sample) > 0.1f);
+        // About 0.6 s of a 0.5 tone arrives at half amplitude (-6 dB), resampled 48 to 24 to 48 kHz.
+        Assert.InRange(written.Max(), 0.24f, 0.26f);
+        Assert.InRange(loud, 48000 * 0.6 * 0.5, 48000 * 0.6);
+    }
+}
