@@ -45,4 +45,58 @@ public sealed class AudioJobTests
         Assert.InRange(written.Max(), 0.24f, 0.26f);
         Assert.InRange(loud, 48000 * 0.6 * 0.5, 48000 * 0.6);
     }
+
+    [Fact]
+    public async Task TranslatedModeSendsTheEchoedVoiceToTheChannelAndShowsTheTranscript()
+    {
+        StandInDevices.WriteMicrophone(StandInDevices.Tone(48000, 0.6, 0.5f), 48000);
+        await using var host = await TranslationServiceHost.StartAsync();
+        await using var audio = new VoiceAudioService();
+        await using var service = new VoiceTranslationService(audio, () => new OpenAIRealtimeTranslationClient());
+        var transcript = new TaskCompletionSource<string>();
+        service.TranscriptReceived += text => transcript.TrySetResult(text);
+        var settings = new VoiceTranslationSettings
+        {
+            InputDeviceId = StandInDevices.Microphone,
+            OutputDeviceId = StandInDevices.WaveLinkAux1,
+            Mode = VoiceSendMode.Translated,
+            OutputLanguage = "de",
+            PushToTalkEnabled = false,
+            EnableVad = false,
+        };
+
+        await service.StartAsync(settings, host.Settings(), TestContext.Current.CancellationToken);
+        Assert.Equal("[de] 0.6 s", await transcript.Task.WaitAsync(TimeSpan.FromSeconds(5), TestContext.Current.CancellationToken));
+        await Task.Delay(600, TestContext.Current.CancellationToken);
+        await service.StopAsync();
+
+        var written = StandInDevices.ReadOutput("wave-link-aux-1.wav");
+        Assert.InRange(written.Max(), 0.48f, 0.52f);
+        Assert.InRange(written.Count(sample => Math.Abs(sample) > 0.2f), 48000 * 0.6 * 0.5, 48000 * 0.6);
+    }
+
+    [Fact]
+    public async Task PushToTalkSendsSilenceWhileTheKeyIsUp()
+    {
+        StandInDevices.WriteMicrophone(StandInDevices.Tone(48000, 0.6, 0.5f), 48000);
+        await using var audio = new VoiceAudioService();
+        var asked = new HashSet<int>();
+        await using var service = new VoiceTranslationService(
+            audio, () => throw new InvalidOperationException(), isKeyDown: key => { lock (asked) asked.Add(key); return false; });
+        var settings = new VoiceTranslationSettings
+        {
+            InputDeviceId = StandInDevices.Microphone,
+            OutputDeviceId = StandInDevices.WaveLinkAux1,
+            Mode = VoiceSendMode.Original,
+            PushToTalkEnabled = true,
+            PushToTalkVirtualKey = 0x77,
+        };
+
+        await service.StartAsync(settings, new OpenAIRealtimeSettings(), TestContext.Current.CancellationToken);
+        await Task.Delay(900, TestContext.Current.CancellationToken);
+        await service.StopAsync();
+
+        Assert.Contains(0x77, asked);
+        Assert.All(StandInDevices.ReadOutput("wave-link-aux-1.wav"), sample => Assert.Equal(0f, sample));
+    }
 }
