@@ -241,12 +241,12 @@ public partial class VoiceTranslationViewModel : ObservableObject, IDisposable
 
     public ReadOnlyCollection<OutputLanguageOption> OutputLanguageOptions { get; }
     public bool CanEditSettings => !_operationPending && !_stopPending
-        && _state is not VoiceTranslationState.Starting and not VoiceTranslationState.Started and not VoiceTranslationState.Stopping;
+        && _state is not VoiceTranslationState.Starting and not VoiceTranslationState.Running and not VoiceTranslationState.Stopping;
     public bool CanStart => CanEditSettings && !IsCapturingPttKey && !IsCapturingGamePttKey
         && SelectedMicrophone is not null && SelectedOutput is not null;
-    public bool CanStop => !_stopPending && _state is VoiceTranslationState.Starting or VoiceTranslationState.Started;
+    public bool CanStop => !_stopPending && _state is VoiceTranslationState.Starting or VoiceTranslationState.Running;
     public bool CanChangeMode => !_operationPending && !_stopPending && _state is not VoiceTranslationState.Starting and not VoiceTranslationState.Stopping;
-    public bool IsRunning => _state is VoiceTranslationState.Started;
+    public bool IsRunning => _state is VoiceTranslationState.Running;
     public bool IsFaulted => _state is VoiceTranslationState.Faulted;
     public bool HasError => !string.IsNullOrWhiteSpace(ErrorText);
     public bool NeedsWaveLinkSetup => _deviceEnumerationSucceeded && Outputs.Count == 0;
@@ -407,7 +407,7 @@ public partial class VoiceTranslationViewModel : ObservableObject, IDisposable
             : "選択した機器へ送信します。";
         // A pending stop takes priority over the service state, because the service may still
         // report Started while StopAsync is awaiting.
-        StatusText = _stopPending ? "停止処理中…" : _state switch { VoiceTranslationState.Starting => "接続中…", VoiceTranslationState.Started => "送信中", VoiceTranslationState.Stopping => "停止処理中…", VoiceTranslationState.Faulted => "エラーで停止しました", _ => "停止中" };
+        StatusText = _stopPending ? "停止処理中…" : _state switch { VoiceTranslationState.Starting => "接続中…", VoiceTranslationState.Running => "送信中", VoiceTranslationState.Stopping => "停止処理中…", VoiceTranslationState.Faulted => "エラーで停止しました", _ => "停止中" };
         if (_state is VoiceTranslationState.Stopped or VoiceTranslationState.Faulted)
         {
             InputLevel = OutputLevel = 0;

@@ -8,18 +8,62 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using RealTimeTranslator.Core.Models;
+using RealTimeTranslator.UI.Converters;
 using RealTimeTranslator.UI.ViewModels;
 
 namespace RealTimeTranslator.UI.Views;
 
 public partial class VoiceTranslationView : UserControl
 {
+    public VoiceTranslationView()
+    {
+        Populate(null!, this);
+        // Tunnelling sees the key before the focused key button can treat Space or Enter as a click.
+        AddHandler(KeyDownEvent, OnCaptureKeyDown, RoutingStrategies.Tunnel);
+    }
+
+    /// <summary>
+    /// While a key capture runs, hands the pressed key to it as a Windows virtual-key code with the
+    /// held modifiers. A modifier alone waits for the main key, and Esc cancels the capture.
+    /// </summary>
+    private void OnCaptureKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (DataContext is not VoiceTranslationViewModel vm || !(vm.IsCapturingPttKey || vm.IsCapturingGamePttKey))
+        {
+            return;
+        }
+        e.Handled = true;
+        if (e.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift or Key.LeftAlt
+            or Key.RightAlt or Key.LWin or Key.RWin)
+        {
+            return;
+        }
+        if (e.Key == Key.Escape)
+        {
+            vm.CancelPttCapture();
+            vm.CancelGamePttCapture();
+            return;
+        }
+        // A key with no virtual-key code arrives as 0, which the view model refuses with its message.
+        var virtualKey = VoiceShortcutKey.ToVirtualKey(e.Key);
+        var modifiers = VoiceShortcutKey.ToModifiers(e.KeyModifiers);
+        if (vm.IsCapturingPttKey)
+        {
+            vm.CapturePttShortcut(virtualKey, modifiers);
+        }
+        else
+        {
+            vm.CaptureGamePttShortcut(virtualKey, modifiers);
+        }
+    }
+
     /// <summary>
     /// Click handler for the microphone push-to-talk key button. It is public because it is wired
     /// up as a delegate in Populate.
@@ -30,7 +74,7 @@ public partial class VoiceTranslationView : UserControl
         // example before one is assigned. A click then starts no capture and throws nothing.
         if (DataContext is VoiceTranslationViewModel vm)
         {
-            vm.BeginPushToTalkCapture();
+            vm.BeginPttCapture();
         }
     }
 
@@ -41,17 +85,18 @@ public partial class VoiceTranslationView : UserControl
     {
         if (DataContext is VoiceTranslationViewModel vm)
         {
-            vm.BeginGamePushToTalkCapture();
+            vm.BeginGamePttCapture();
         }
     }
 
     /// <summary>
-    /// Both key buttons share this handler, so losing focus always calls EndPushToTalkCapture,
-    /// whichever capture started. With a null DataContext the null-conditional makes it a no-op.
+    /// Both key buttons share this handler, so losing focus always cancels both captures, whichever
+    /// one started. With a null DataContext the null-conditional makes it a no-op.
     /// </summary>
     public void OnCaptureLostFocus(object? sender, EventArgs e)
     {
-        (DataContext as VoiceTranslationViewModel)?.EndPushToTalkCapture();
+        (DataContext as VoiceTranslationViewModel)?.CancelPttCapture();
+        (DataContext as VoiceTranslationViewModel)?.CancelGamePttCapture();
     }
 
     /// <summary>
@@ -67,8 +112,8 @@ public partial class VoiceTranslationView : UserControl
         // The converter and the gradient are registered here before any control is built. The
         // FindResource calls further down read them back from this same dictionary, so these lines
         // must stay ahead of those lookups.
-        view.Resources.Add("VoiceLevelMaskWidthConverter", XamlClosure_5.Build_1(serviceProvider));
-        view.Resources.Add("VoiceLevelGradient", XamlClosure_5.Build_2(serviceProvider));
+        view.Resources.Add("VoiceLevelMaskWidthConverter", CreateLevelMeterMaskWidthConverter());
+        view.Resources.Add("VoiceLevelGradient", CreateLevelMeterBrush());
 
         view.Styles.Add(new Style(x => x.OfType<TextBlock>().Class("hint"))
         {
@@ -185,7 +230,7 @@ public partial class VoiceTranslationView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         [AutomationProperties.NameProperty] = "送信モード",
                         [AutomationProperties.AutomationIdProperty] = "VoiceMode",
-                        ItemTemplate = new FuncDataTemplate<VoiceModeOption>((_, _) => (Control)XamlClosure_5.Build_3(serviceProvider)),
+                        ItemTemplate = new FuncDataTemplate<VoiceModeOption>((_, _) => (Control)CreateVoiceModeOptionText()),
                     },
                     new ScrollViewer
                     {
@@ -285,7 +330,7 @@ public partial class VoiceTranslationView : UserControl
                                 PlaceholderText = "マイクを選択",
                                 [AutomationProperties.NameProperty] = "入力マイク",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceMicrophone",
-                                ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => (Control)XamlClosure_5.Build_4(serviceProvider)),
+                                ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => (Control)CreateAudioDeviceText()),
                             },
                             new Button
                             {
@@ -314,7 +359,7 @@ public partial class VoiceTranslationView : UserControl
                                 PlaceholderText = "Wave Link の再生チャンネルを選択",
                                 [AutomationProperties.NameProperty] = "送信先",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceOutput",
-                                ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => (Control)XamlClosure_5.Build_5(serviceProvider)),
+                                ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => (Control)CreateAudioDeviceText()),
                             },
                             Hint("ゲームのマイク入力には Chat Mix (Elgato Virtual Audio) を選択します。以前の送信先設定は自動変換されないため、Wave Link のチャンネルを選び直してください。"),
                         },
@@ -362,7 +407,7 @@ public partial class VoiceTranslationView : UserControl
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                 [AutomationProperties.NameProperty] = "マイクの発話検出閾値",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceVadThreshold",
-                                ItemTemplate = new FuncDataTemplate<VadThresholdOption>((_, _) => (Control)XamlClosure_5.Build_6(serviceProvider)),
+                                ItemTemplate = new FuncDataTemplate<VadThresholdOption>((_, _) => (Control)CreateVadThresholdOptionText()),
                             },
                             new TextBlock { Text = "発話冒頭の保持時間", Margin = new Thickness(0, 4, 0, 0) },
                             new ComboBox
@@ -372,7 +417,7 @@ public partial class VoiceTranslationView : UserControl
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                 [AutomationProperties.NameProperty] = "マイクの発話冒頭の保持時間",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceVadPreRoll",
-                                ItemTemplate = new FuncDataTemplate<VadDurationOption>((_, _) => (Control)XamlClosure_5.Build_7(serviceProvider)),
+                                ItemTemplate = new FuncDataTemplate<VadDurationOption>((_, _) => (Control)CreateVadDurationOptionText()),
                             },
                             new TextBlock { Text = "発話末尾の保持時間", Margin = new Thickness(0, 4, 0, 0) },
                             new ComboBox
@@ -382,7 +427,7 @@ public partial class VoiceTranslationView : UserControl
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                 [AutomationProperties.NameProperty] = "マイクの発話末尾の保持時間",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceVadHangover",
-                                ItemTemplate = new FuncDataTemplate<VadDurationOption>((_, _) => (Control)XamlClosure_5.Build_8(serviceProvider)),
+                                ItemTemplate = new FuncDataTemplate<VadDurationOption>((_, _) => (Control)CreateVadDurationOptionText()),
                             },
                         },
                     },
@@ -422,7 +467,7 @@ public partial class VoiceTranslationView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         [AutomationProperties.NameProperty] = "相手へ送る言語",
                         [AutomationProperties.AutomationIdProperty] = "VoiceLanguage",
-                        ItemTemplate = new FuncDataTemplate<OutputLanguageOption>((_, _) => (Control)XamlClosure_5.Build_9(serviceProvider)),
+                        ItemTemplate = new FuncDataTemplate<OutputLanguageOption>((_, _) => (Control)CreateOutputLanguageOptionText()),
                     },
                     Hint("API設定の OpenAI API キーを使用します。字幕側とは別の言語を選べます。"),
                     new StackPanel
@@ -506,7 +551,7 @@ public partial class VoiceTranslationView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         [AutomationProperties.NameProperty] = "試聴先",
                         [AutomationProperties.AutomationIdProperty] = "VoiceMonitorOutput",
-                        ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => (Control)XamlClosure_5.Build_10(serviceProvider)),
+                        ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => (Control)CreateAudioDeviceText()),
                     },
                     new Button
                     {
@@ -876,5 +921,69 @@ public partial class VoiceTranslationView : UserControl
         // scope.
         NameScope.SetNameScope(view, nameScope);
         nameScope.Complete();
+    }
+
+    private static LevelMeterMaskWidthConverter CreateLevelMeterMaskWidthConverter()
+    {
+        return new LevelMeterMaskWidthConverter();
+    }
+
+    private static LinearGradientBrush CreateLevelMeterBrush()
+    {
+        // Runs left to right across the meter's own width. The first colour is held flat from 0 to
+        // 0.65, so the colour shift only begins past 65% of the bar.
+        return new LinearGradientBrush
+        {
+            StartPoint = new RelativePoint(0d, 0d, RelativeUnit.Relative),
+            EndPoint = new RelativePoint(1d, 0d, RelativeUnit.Relative),
+            GradientStops =
+            {
+                new GradientStop { Offset = 0d, Color = Color.FromUInt32(4281257024) },
+                new GradientStop { Offset = 0.65d, Color = Color.FromUInt32(4281257024) },
+                new GradientStop { Offset = 0.8d, Color = Color.FromUInt32(4294958080) },
+                new GradientStop { Offset = 0.9d, Color = Color.FromUInt32(4294935835) },
+                new GradientStop { Offset = 1d, Color = Color.FromUInt32(4294918454) }
+            }
+        };
+    }
+
+    private static TextBlock CreateVoiceModeOptionText()
+    {
+        return CreateBoundText("Name", trimmed: true);
+    }
+
+    private static TextBlock CreateAudioDeviceText()
+    {
+        return CreateBoundText("Name", trimmed: true);
+    }
+
+    private static TextBlock CreateVadThresholdOptionText()
+    {
+        return CreateBoundText("Name", trimmed: false);
+    }
+
+    private static TextBlock CreateVadDurationOptionText()
+    {
+        return CreateBoundText("Name", trimmed: false);
+    }
+
+    private static TextBlock CreateOutputLanguageOptionText()
+    {
+        return CreateBoundText("DisplayName", trimmed: false);
+    }
+
+    private static TextBlock CreateBoundText(string path, bool trimmed)
+    {
+        var textBlock = new TextBlock();
+        // The path is resolved against each list item's DataContext, so the item type must expose
+        // a property with this name.
+        textBlock.Bind(TextBlock.TextProperty, new Binding(path));
+        // Only voice-mode and device names are cut with an ellipsis. The other option texts keep
+        // their full length.
+        if (trimmed)
+        {
+            textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
+        }
+        return textBlock;
     }
 }
