@@ -33,14 +33,14 @@ internal sealed class FakeVoiceAudio : IVoiceAudioService
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     public void Fail(Exception error) => ErrorReceived?.Invoke(SessionId, error);
 
-    /// <summary>Raises the samples as 20 ms frames, pausing so the service's 24-frame queue never fills.</summary>
+    /// <summary>Raises the samples as 20 ms frames at four times real time, so the service's 24-frame queue never fills.</summary>
     public async Task SpeakAsync(float[] samples, int sampleRate)
     {
         var frame = sampleRate / 50;
         for (var offset = 0; offset + frame <= samples.Length; offset += frame)
         {
             MicrophoneFrame?.Invoke(new VoiceMicrophoneFrame(samples[offset..(offset + frame)], sampleRate));
-            if (offset / frame % 8 == 7) await Task.Delay(15);
+            await Task.Delay(5);
         }
         await Task.Delay(200);
     }
