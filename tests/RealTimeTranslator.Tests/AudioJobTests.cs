@@ -99,4 +99,48 @@ public sealed class AudioJobTests
         Assert.Contains(0x77, asked);
         Assert.All(StandInDevices.ReadOutput("wave-link-aux-1.wav"), sample => Assert.Equal(0f, sample));
     }
+
+    private sealed class RecordingController : RealTimeTranslator.Core.Interfaces.IGamePushToTalkController
+    {
+        public volatile bool Pressed;
+        public int Presses;
+        public bool IsPhysicalKeyDown(int virtualKey) => false;
+        public void Press() { Pressed = true; Presses++; }
+        public void Release() => Pressed = false;
+        public void Dispose() => Release();
+    }
+
+    [Fact]
+    public async Task GamePushToTalkHoldsTheGameKeyWhileTranslatedSpeechPlays()
+    {
+        StandInDevices.WriteMicrophone(new float[4800], 48000);
+        var controller = new RecordingController();
+        VoiceTranslationSettings? configured = null;
+        await using var audio = new VoiceAudioService(settings => { configured = settings; return controller; });
+        var client = new FakeTranslator();
+        await using var service = new VoiceTranslationService(audio, () => client);
+        var settings = new VoiceTranslationSettings
+        {
+            InputDeviceId = StandInDevices.Microphone,
+            OutputDeviceId = StandInDevices.WaveLinkAux1,
+            PushToTalkEnabled = false,
+            EnableVad = false,
+            GamePushToTalkEnabled = true,
+            GamePushToTalkVirtualKey = 0x78,
+        };
+        await service.StartAsync(settings, new OpenAIRealtimeSettings { ApiKey = "key" }, TestContext.Current.CancellationToken);
+        Assert.False(controller.Pressed);
+
+        client.RaiseAudio(AudioFormatConverter.Float32ToPcm16(StandInDevices.Tone(24000, 0.4, 0.5f)));
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!controller.Pressed && clock.ElapsedMilliseconds < 2000) await Task.Delay(5, TestContext.Current.CancellationToken);
+        Assert.True(controller.Pressed);
+        // 100 ms of lead, 400 ms of speech, then the key comes up 300 ms after the last sound.
+        while (controller.Pressed && clock.ElapsedMilliseconds < 3000) await Task.Delay(10, TestContext.Current.CancellationToken);
+        Assert.InRange(clock.ElapsedMilliseconds, 700, 1500);
+        await service.StopAsync();
+
+        Assert.Equal((1, 0x78), (controller.Presses, configured?.GamePushToTalkVirtualKey));
+        Assert.InRange(StandInDevices.ReadOutput("wave-link-aux-1.wav").Max(), 0.48f, 0.52f);
+    }
 }

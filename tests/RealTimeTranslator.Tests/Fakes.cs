@@ -12,7 +12,8 @@ internal sealed class FakeVoiceAudio : IVoiceAudioService
     public event Action<VoiceMicrophoneFrame>? MicrophoneFrame;
     public event Action<long, Exception>? ErrorReceived;
     public IReadOnlyList<VoiceAudioDevice> GetMicrophones() => [new("mic", "Mic", false)];
-    public IReadOnlyList<VoiceAudioDevice> GetOutputs() => [new("aux", "Aux 1", true)];
+    public bool HasWaveLink { get; set; } = true;
+    public IReadOnlyList<VoiceAudioDevice> GetOutputs() => HasWaveLink ? [new("aux", "Aux 1", true)] : [];
 
     public Task StartAsync(string? microphoneId, string? outputDeviceId, CancellationToken ct = default)
     {

@@ -38,15 +38,17 @@ public sealed class UiTests
         VoiceTranslationViewModel ViewModel, VoiceTranslationService Service, FakeVoiceAudio Audio,
         FakeTranslator Client, SettingsService Settings);
 
-    private static Harness Create(string directory, IVoicePlaybackService? playback = null, string apiKey = "key")
+    private static Harness Create(
+        string directory, IVoicePlaybackService? playback = null, string apiKey = "key", FakeVoiceAudio? audio = null,
+        Action<Uri>? openUri = null)
     {
         var settingsService = new SettingsService(directory);
         var settings = settingsService.Load();
         settings.OpenAIRealtime.ApiKey = apiKey;
-        var audio = new FakeVoiceAudio();
+        audio ??= new FakeVoiceAudio();
         var client = new FakeTranslator();
         var service = new VoiceTranslationService(audio, () => client, playback: playback);
-        var viewModel = new VoiceTranslationViewModel(service, audio, new SettingsViewModel(settingsService, settings), _ => { }, playback);
+        var viewModel = new VoiceTranslationViewModel(service, audio, new SettingsViewModel(settingsService, settings), openUri ?? (_ => { }), playback);
         return new Harness(viewModel, service, audio, client, settingsService);
     }
 
@@ -173,11 +175,33 @@ public sealed class UiTests
         await vm.ToggleMonitoringCommand.ExecuteAsync(null);
         Assert.True(vm.IsMonitoring);
         Assert.Equal("試聴を停止", vm.MonitorButtonText);
+        harness.Client.RaiseAudio(AudioFormatConverter.Float32ToPcm16(StandInDevices.Tone(24000, 0.3, 0.5f)));
+        await Task.Delay(500, TestContext.Current.CancellationToken);
 
         vm.SelectedMode = vm.ModeOptions.First(option => option.Value == VoiceSendMode.Original);
         await Until(() => harness.Service.Mode == VoiceSendMode.Original && !vm.IsMonitoring);
         Assert.False(vm.ToggleMonitoringCommand.CanExecute(null));
         await vm.StopCommand.ExecuteAsync(null);
+        // The headphones played the translated voice as well as the channel.
+        Assert.InRange(StandInDevices.ReadOutput("headphones.wav").Max(), 0.48f, 0.52f);
+        Assert.NotEmpty(harness.Audio.Written);
+    }
+
+    [AvaloniaFact]
+    public void WithoutAWaveLinkOutputTheSetupCardOpensTheOfficialPages()
+    {
+        var opened = new List<Uri>();
+        var vm = Create(TempDirectory(), audio: new FakeVoiceAudio { HasWaveLink = false }, openUri: opened.Add).ViewModel;
+        var view = new VoiceTranslationView { DataContext = vm };
+        var window = new Window { Content = view };
+        window.Show();
+
+        Assert.True(Find<HeaderedContentControl>(view, "VoiceWaveLinkSetupCard").IsVisible);
+        Find<Button>(view, "VoiceWaveLinkDownload").Command!.Execute(null);
+        Find<Button>(view, "VoiceWaveLinkWebsite").Command!.Execute(null);
+        Assert.All(opened, uri => Assert.Equal("www.elgato.com", uri.Host));
+        Assert.Equal(2, opened.Count);
+        window.Close();
     }
 
     [AvaloniaFact]
