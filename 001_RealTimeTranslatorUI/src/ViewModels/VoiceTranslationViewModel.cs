@@ -406,7 +406,7 @@ public partial class VoiceTranslationViewModel : ObservableObject, IDisposable
             : SelectedMicrophone is null || SelectedOutput is null ? "使用するマイクと Wave Link の翻訳専用チャンネルを選択してください。以前の送信先は再選択が必要です。"
             : "選択した機器へ送信します。";
         // A pending stop takes priority over the service state, because the service may still
-        // report Started while StopAsync is awaiting.
+        // report Running while StopAsync is awaiting.
         StatusText = _stopPending ? "停止処理中…" : _state switch { VoiceTranslationState.Starting => "接続中…", VoiceTranslationState.Running => "送信中", VoiceTranslationState.Stopping => "停止処理中…", VoiceTranslationState.Faulted => "エラーで停止しました", _ => "停止中" };
         if (_state is VoiceTranslationState.Stopped or VoiceTranslationState.Faulted)
         {
