@@ -28,6 +28,11 @@ public sealed class TranslationClientTests
         Assert.Equal(5, audio.Count);
         Assert.Equal(pcm, audio.SelectMany(frame => frame));
         Assert.Equal(0, client.DroppedAudioChunkCount);
+
+        // Closing sends what is still queued first, so its echo arrives before the session ends.
+        pcm.Chunk(200).ToList().ForEach(client.SendAudio);
+        await client.DisposeAsync();
+        Assert.Equal(pcm.Concat(pcm), audio.SelectMany(frame => frame));
     }
 
     [Fact]

@@ -92,6 +92,10 @@ public sealed class UiTests
         Find<Button>(view, "VoiceRefreshDevices").Focus();
         Assert.False(harness.ViewModel.IsCapturingPttKey);
         Assert.Equal("Ctrl+F7", harness.ViewModel.PttShortcutText);
+
+        key.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        window.KeyPress(Key.Separator, RawInputModifiers.None, PhysicalKey.NumPadComma, null);
+        Assert.Equal("Separator", harness.ViewModel.PttShortcutText);
         window.Close();
     }
 

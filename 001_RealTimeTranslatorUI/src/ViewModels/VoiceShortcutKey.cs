@@ -14,7 +14,7 @@ public static class VoiceShortcutKey
         [0x20] = "Space", [0x21] = "PageUp", [0x22] = "PageDown", [0x23] = "End", [0x24] = "Home",
         [0x25] = "Left", [0x26] = "Up", [0x27] = "Right", [0x28] = "Down", [0x29] = "Select",
         [0x2A] = "Print", [0x2B] = "Execute", [0x2C] = "PrintScreen", [0x2D] = "Insert", [0x2E] = "Delete",
-        [0x5D] = "Menu", [0x6A] = "Num *", [0x6B] = "Num +", [0x6C] = "Num Enter", [0x6D] = "Num -",
+        [0x5D] = "Menu", [0x6A] = "Num *", [0x6B] = "Num +", [0x6C] = "Separator", [0x6D] = "Num -",
         [0x6E] = "Num .", [0x6F] = "Num /", [0x90] = "NumLock", [0x91] = "ScrollLock",
         [0xBA] = ";", [0xBB] = "=", [0xBC] = ",", [0xBD] = "-", [0xBE] = ".", [0xBF] = "/", [0xC0] = "`",
         [0xDB] = "[", [0xDC] = "\\", [0xDD] = "]", [0xDE] = "'", [0xDF] = "OEM8", [0xE2] = "OEM102",

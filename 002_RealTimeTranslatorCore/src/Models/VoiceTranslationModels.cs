@@ -42,7 +42,7 @@ public sealed record VoiceAudioDevice(string Id, string Name, bool IsWaveLink);
 /// <summary>
 /// マイクから送信する前処理済みの音声フレームを表します。
 /// </summary>
-/// <param name="Samples">16kHz に正規化後のサンプル</param>
+/// <param name="Samples">取り込んだレートのまま mono に変換したサンプル</param>
 /// <param name="SampleRate">サンプルレート</param>
 public sealed record VoiceMicrophoneFrame(float[] Samples, int SampleRate);
 
