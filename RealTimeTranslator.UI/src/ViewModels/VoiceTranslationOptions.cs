@@ -1,3 +1,5 @@
+using RealTimeTranslator.Core.Models;
+
 namespace RealTimeTranslator.UI.ViewModels;
 
 /// <summary>翻訳先言語の選択肢を表します。</summary>
@@ -8,7 +10,7 @@ public sealed record OutputLanguageOption(string Code, string DisplayName);
 /// <summary>送信モードの選択肢を表します。</summary>
 /// <param name="Value">送信モード</param>
 /// <param name="Name">表示名</param>
-public sealed record VoiceModeOption(RealTimeTranslator.Core.Models.VoiceSendMode Value, string Name);
+public sealed record VoiceModeOption(VoiceSendMode Value, string Name);
 
 /// <summary>VAD の検出閾値の選択肢を表します。</summary>
 /// <param name="Value">閾値</param>

@@ -24,19 +24,19 @@ public partial class VoiceTranslationViewModel : ObservableObject, IDisposable
     private IVoicePlaybackService? _playback;
     private bool _monitorOperationPending;
 
-    [ObservableProperty] private RealTimeTranslator.Core.Models.VoiceAudioDevice? _selectedMicrophone;
-    [ObservableProperty] private RealTimeTranslator.Core.Models.VoiceAudioDevice? _selectedOutput;
+    [ObservableProperty] private VoiceAudioDevice? _selectedMicrophone;
+    [ObservableProperty] private VoiceAudioDevice? _selectedOutput;
     [ObservableProperty] private OutputLanguageOption? _selectedLanguage;
     [ObservableProperty] private VoiceModeOption? _selectedMode;
     [ObservableProperty] private bool _pushToTalkEnabled;
     [ObservableProperty] private string _pttShortcutText = "F8";
     [ObservableProperty] private bool _isCapturingPttKey;
     [ObservableProperty] private bool _isMonitoring;
-    [ObservableProperty] private RealTimeTranslator.Core.Models.VoiceAudioDevice? _selectedMonitorOutput;
+    [ObservableProperty] private VoiceAudioDevice? _selectedMonitorOutput;
 
     public string PttCaptureButtonText => IsCapturingPttKey ? "キーを押してください…" : PttShortcutText;
     public bool CanCapturePttKey => CanEditSettings && PushToTalkEnabled;
-    public ObservableCollection<RealTimeTranslator.Core.Models.VoiceAudioDevice> MonitorOutputs { get; } = new();
+    public ObservableCollection<VoiceAudioDevice> MonitorOutputs { get; } = new();
     public bool CanEditMonitorOutput => !IsMonitoring && !_monitorOperationPending;
     /// <summary>
     /// Monitoring can be toggled only while running in translated mode, with no other operation in
@@ -181,7 +181,7 @@ public partial class VoiceTranslationViewModel : ObservableObject, IDisposable
         ToggleMonitoringCommand.NotifyCanExecuteChanged();
     }
 
-    partial void OnSelectedMonitorOutputChanged(RealTimeTranslator.Core.Models.VoiceAudioDevice? value)
+    partial void OnSelectedMonitorOutputChanged(VoiceAudioDevice? value)
     {
         // Assignments made during initialization or refresh are not user choices and must not
         // overwrite the saved id.
@@ -194,8 +194,8 @@ public partial class VoiceTranslationViewModel : ObservableObject, IDisposable
     [ObservableProperty] private string _statusText = "停止中";
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasError))] private string _errorText = string.Empty;
     [ObservableProperty] private string _transcript = string.Empty, _deviceStatus = string.Empty;
-    public ObservableCollection<RealTimeTranslator.Core.Models.VoiceAudioDevice> Microphones { get; } = new();
-    public ObservableCollection<RealTimeTranslator.Core.Models.VoiceAudioDevice> Outputs { get; } = new();
+    public ObservableCollection<VoiceAudioDevice> Microphones { get; } = new();
+    public ObservableCollection<VoiceAudioDevice> Outputs { get; } = new();
     public ReadOnlyCollection<VoiceModeOption> ModeOptions { get; } = new([
         new VoiceModeOption(VoiceSendMode.Original, "原音を送信"),
         new VoiceModeOption(VoiceSendMode.Translated, "翻訳音声を送信"),
@@ -381,9 +381,9 @@ public partial class VoiceTranslationViewModel : ObservableObject, IDisposable
     partial void OnSelectedModeChanged(VoiceModeOption? value)
     { if (value is null || _initializing) return; _ = ApplyModeAsync(value.Value); }
 
-    partial void OnSelectedMicrophoneChanged(RealTimeTranslator.Core.Models.VoiceAudioDevice? value)
+    partial void OnSelectedMicrophoneChanged(VoiceAudioDevice? value)
     { if (_initializing) return; _settings.InputDeviceId = value?.Id ?? string.Empty; SaveSettings(); UpdateState(); }
-    partial void OnSelectedOutputChanged(RealTimeTranslator.Core.Models.VoiceAudioDevice? value)
+    partial void OnSelectedOutputChanged(VoiceAudioDevice? value)
     { if (_initializing) return; _settings.OutputDeviceId = value?.Id ?? string.Empty; SaveSettings(); UpdateState(); }
     partial void OnPushToTalkEnabledChanged(bool value)
     { if (_initializing) return; _settings.PushToTalkEnabled = value; if (!value) CancelPttCapture(); SaveSettings(); UpdateControlState(); }
@@ -487,8 +487,8 @@ public partial class VoiceTranslationViewModel : ObservableObject, IDisposable
     {
         if (_initializing || _disposed) return;
         // Non-finite input such as NaN or infinity falls back to 0 dB; the range is -24 to +24 dB.
-        var inputGain = double.IsFinite(InputGainDb) ? Math.Clamp(InputGainDb, -24d, 24d) : 0;
-        var outputGain = double.IsFinite(OutputGainDb) ? Math.Clamp(OutputGainDb, -24d, 24d) : 0;
+        var inputGain = double.IsFinite(InputGainDb) ? Math.Clamp(InputGainDb, VoiceTranslationSettings.MinimumGainDb, VoiceTranslationSettings.MaximumGainDb) : 0;
+        var outputGain = double.IsFinite(OutputGainDb) ? Math.Clamp(OutputGainDb, VoiceTranslationSettings.MinimumGainDb, VoiceTranslationSettings.MaximumGainDb) : 0;
         // Writing the clamped value re-enters this method through the change handler, so this pass
         // returns and the nested call applies and saves. For example, 30 becomes 24, then 24 is
         // applied.

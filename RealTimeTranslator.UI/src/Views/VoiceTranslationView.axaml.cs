@@ -24,7 +24,7 @@ public partial class VoiceTranslationView : UserControl
 {
     public VoiceTranslationView()
     {
-        Populate(null!, this);
+        Populate(this);
         // Tunnelling sees the key before the focused key button can treat Space or Enter as a click.
         AddHandler(KeyDownEvent, OnCaptureKeyDown, RoutingStrategies.Tunnel);
     }
@@ -105,7 +105,7 @@ public partial class VoiceTranslationView : UserControl
     /// a view-model property without updating its path here fails silently: no compile error, just
     /// an empty or unbound control.
     /// </summary>
-    private static void Populate(IServiceProvider serviceProvider, VoiceTranslationView view)
+    private static void Populate(VoiceTranslationView view)
     {
         var nameScope = new NameScope();
 
@@ -230,7 +230,7 @@ public partial class VoiceTranslationView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         [AutomationProperties.NameProperty] = "送信モード",
                         [AutomationProperties.AutomationIdProperty] = "VoiceMode",
-                        ItemTemplate = new FuncDataTemplate<VoiceModeOption>((_, _) => (Control)CreateVoiceModeOptionText()),
+                        ItemTemplate = new FuncDataTemplate<VoiceModeOption>((_, _) => CreateVoiceModeOptionText()),
                     },
                     new ScrollViewer
                     {
@@ -330,7 +330,7 @@ public partial class VoiceTranslationView : UserControl
                                 PlaceholderText = "マイクを選択",
                                 [AutomationProperties.NameProperty] = "入力マイク",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceMicrophone",
-                                ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => (Control)CreateAudioDeviceText()),
+                                ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => CreateAudioDeviceText()),
                             },
                             new Button
                             {
@@ -359,7 +359,7 @@ public partial class VoiceTranslationView : UserControl
                                 PlaceholderText = "Wave Link の再生チャンネルを選択",
                                 [AutomationProperties.NameProperty] = "送信先",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceOutput",
-                                ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => (Control)CreateAudioDeviceText()),
+                                ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => CreateAudioDeviceText()),
                             },
                             Hint("ゲームのマイク入力には Chat Mix (Elgato Virtual Audio) を選択します。以前の送信先設定は自動変換されないため、Wave Link のチャンネルを選び直してください。"),
                         },
@@ -407,7 +407,7 @@ public partial class VoiceTranslationView : UserControl
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                 [AutomationProperties.NameProperty] = "マイクの発話検出閾値",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceVadThreshold",
-                                ItemTemplate = new FuncDataTemplate<VadThresholdOption>((_, _) => (Control)CreateVadThresholdOptionText()),
+                                ItemTemplate = new FuncDataTemplate<VadThresholdOption>((_, _) => CreateVadThresholdOptionText()),
                             },
                             new TextBlock { Text = "発話冒頭の保持時間", Margin = new Thickness(0, 4, 0, 0) },
                             new ComboBox
@@ -417,7 +417,7 @@ public partial class VoiceTranslationView : UserControl
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                 [AutomationProperties.NameProperty] = "マイクの発話冒頭の保持時間",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceVadPreRoll",
-                                ItemTemplate = new FuncDataTemplate<VadDurationOption>((_, _) => (Control)CreateVadDurationOptionText()),
+                                ItemTemplate = new FuncDataTemplate<VadDurationOption>((_, _) => CreateVadDurationOptionText()),
                             },
                             new TextBlock { Text = "発話末尾の保持時間", Margin = new Thickness(0, 4, 0, 0) },
                             new ComboBox
@@ -427,7 +427,7 @@ public partial class VoiceTranslationView : UserControl
                                 HorizontalAlignment = HorizontalAlignment.Stretch,
                                 [AutomationProperties.NameProperty] = "マイクの発話末尾の保持時間",
                                 [AutomationProperties.AutomationIdProperty] = "VoiceVadHangover",
-                                ItemTemplate = new FuncDataTemplate<VadDurationOption>((_, _) => (Control)CreateVadDurationOptionText()),
+                                ItemTemplate = new FuncDataTemplate<VadDurationOption>((_, _) => CreateVadDurationOptionText()),
                             },
                         },
                     },
@@ -467,7 +467,7 @@ public partial class VoiceTranslationView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         [AutomationProperties.NameProperty] = "相手へ送る言語",
                         [AutomationProperties.AutomationIdProperty] = "VoiceLanguage",
-                        ItemTemplate = new FuncDataTemplate<OutputLanguageOption>((_, _) => (Control)CreateOutputLanguageOptionText()),
+                        ItemTemplate = new FuncDataTemplate<OutputLanguageOption>((_, _) => CreateOutputLanguageOptionText()),
                     },
                     Hint("API設定の OpenAI API キーを使用します。字幕側とは別の言語を選べます。"),
                     new StackPanel
@@ -551,7 +551,7 @@ public partial class VoiceTranslationView : UserControl
                         HorizontalAlignment = HorizontalAlignment.Stretch,
                         [AutomationProperties.NameProperty] = "試聴先",
                         [AutomationProperties.AutomationIdProperty] = "VoiceMonitorOutput",
-                        ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => (Control)CreateAudioDeviceText()),
+                        ItemTemplate = new FuncDataTemplate<VoiceAudioDevice>((_, _) => CreateAudioDeviceText()),
                     },
                     new Button
                     {
@@ -938,11 +938,11 @@ public partial class VoiceTranslationView : UserControl
             EndPoint = new RelativePoint(1d, 0d, RelativeUnit.Relative),
             GradientStops =
             {
-                new GradientStop { Offset = 0d, Color = Color.FromUInt32(4281257024) },
-                new GradientStop { Offset = 0.65d, Color = Color.FromUInt32(4281257024) },
-                new GradientStop { Offset = 0.8d, Color = Color.FromUInt32(4294958080) },
-                new GradientStop { Offset = 0.9d, Color = Color.FromUInt32(4294935835) },
-                new GradientStop { Offset = 1d, Color = Color.FromUInt32(4294918454) }
+                new GradientStop { Offset = 0d, Color = Color.FromUInt32(0xFF2ECC40) },
+                new GradientStop { Offset = 0.65d, Color = Color.FromUInt32(0xFF2ECC40) },
+                new GradientStop { Offset = 0.8d, Color = Color.FromUInt32(0xFFFFDC00) },
+                new GradientStop { Offset = 0.9d, Color = Color.FromUInt32(0xFFFF851B) },
+                new GradientStop { Offset = 1d, Color = Color.FromUInt32(0xFFFF4136) }
             }
         };
     }
