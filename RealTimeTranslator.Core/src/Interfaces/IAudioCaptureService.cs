@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using RealTimeTranslator.Core.Interfaces;
 using RealTimeTranslator.Core.Models;
 
 namespace RealTimeTranslator.Core.Interfaces;

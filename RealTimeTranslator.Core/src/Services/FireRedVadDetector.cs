@@ -33,15 +33,15 @@ public sealed class FireRedVadDetector : IVoiceActivityDetector, IDisposable {
   /// 320 floats is room for four 80-value feature rows; ExtractFrames is expected to yield at most
   /// that many per 512-sample frame.
   /// </summary>
-  private readonly float[] _features = new float[320];
+  private readonly float[] _features = new float[FireRedFbank.MaxFramesPerBlock * FireRedFbank.FeatureSize];
   /// <summary>
   /// The middle dimension is rewritten on every call with the frame count, so this array is shared
   /// mutable state kept under the lock.
   /// </summary>
-  private readonly long[] _featureShape = [1, 1, 80];
+  private readonly long[] _featureShape = [1, 1, FireRedFbank.FeatureSize];
   private readonly Dictionary<string, OrtValue> _inputs = new(2);
   private readonly RunOptions _runOptions;
-  private readonly System.Threading.Lock _lock = new();
+  private readonly Lock _lock = new();
   private bool _disposed;
 
   public int RequiredFrameSize => 512;
@@ -105,7 +105,7 @@ public sealed class FireRedVadDetector : IVoiceActivityDetector, IDisposable {
     // until Run returns.
     using var featureValue = OrtValue.CreateTensorValueFromMemory(
       OrtMemoryInfo.DefaultInstance,
-      _features.AsMemory(0, frameCount * 80),
+      _features.AsMemory(0, frameCount * FireRedFbank.FeatureSize),
       _featureShape);
     using var cacheValue = OrtValue.CreateTensorValueFromMemory(
       OrtMemoryInfo.DefaultInstance, _cache.AsMemory(), s_cacheShape);
@@ -170,7 +170,7 @@ public sealed class FireRedVadDetector : IVoiceActivityDetector, IDisposable {
     }
     // A -1 here means the model may declare any non-fixed size for that dimension; a positive
     // value must match exactly.
-    ValidateNode(session.InputMetadata, "feat", [1, -1, 80]);
+    ValidateNode(session.InputMetadata, "feat", [1, -1, FireRedFbank.FeatureSize]);
     ValidateNode(session.InputMetadata, "caches_in",
       [CacheLayers, 1, CacheChannels, CacheFrames]);
     ValidateNode(session.OutputMetadata, "probs", [1, -1, 1]);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using RealTimeTranslator.Core.Interfaces;
 namespace RealTimeTranslator.Core.Services;
 
 /// <summary>
@@ -6,11 +7,11 @@ namespace RealTimeTranslator.Core.Services;
 /// of lead time, and the key is released 300 ms after the last sound is due to end.
 /// </summary>
 internal sealed class GamePushToTalkOutputGate : IDisposable {
-  private readonly RealTimeTranslator.Core.Interfaces.IGamePushToTalkController _controller;
+  private readonly IGamePushToTalkController _controller;
   private readonly int _sampleRate;
   private readonly Action<Exception> _onError;
-  private readonly System.Threading.Lock _sync = new();
-  private readonly System.Threading.Timer _timer;
+  private readonly Lock _sync = new();
+  private readonly Timer _timer;
   private bool _pressed;
   private bool _hasPlayedAudio;
   private bool _failed;
@@ -18,13 +19,13 @@ internal sealed class GamePushToTalkOutputGate : IDisposable {
   private long _leadUntil;
   private long _releaseAt;
 
-  internal GamePushToTalkOutputGate(RealTimeTranslator.Core.Interfaces.IGamePushToTalkController controller,
+  internal GamePushToTalkOutputGate(IGamePushToTalkController controller,
     int sampleRate, Action<Exception> onError) {
     _controller = controller;
     _sampleRate = sampleRate;
     _onError = onError;
     // A 25 ms poll checks for release, so the key may come up as much as 25 ms after _releaseAt.
-    _timer = new System.Threading.Timer(_ => CheckRelease(), null, 25, 25);
+    _timer = new Timer(_ => CheckRelease(), null, 25, 25);
   }
 
   internal bool TryRead(int samplesThroughLastSound) {

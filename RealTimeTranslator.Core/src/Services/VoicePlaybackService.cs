@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using RealTimeTranslator.Core.Interfaces;
@@ -314,8 +315,7 @@ public sealed class VoicePlaybackService : IVoicePlaybackService, IAsyncDisposab
             lock (_sync)
             {
                 buffer.Clear();
-                var output = System.Runtime.InteropServices
-                    .MemoryMarshal.Cast<byte, float>(buffer);
+                var output = MemoryMarshal.Cast<byte, float>(buffer);
                 var available = Math.Min(output.Length, _count);
                 for (var i = 0; i < available; i++)
                 {

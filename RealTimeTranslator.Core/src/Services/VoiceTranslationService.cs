@@ -33,7 +33,7 @@ public sealed class VoiceTranslationService : IVoiceTranslationService, IAsyncDi
     private readonly StringBuilder _transcript = new();
     private VoiceTranslationSettings _settings = new();
     private OpenAIRealtimeSettings _connectionSettings = new();
-    private VoiceTranslationService.MicrophoneVadGate? _voiceVad;
+    private MicrophoneVadGate? _voiceVad;
     private int _mode = (int)VoiceSendMode.Muted;
     private int _monitoring;
     private long _monitorSessionId;
@@ -363,7 +363,7 @@ public sealed class VoiceTranslationService : IVoiceTranslationService, IAsyncDi
             await foreach (var queued in reader.ReadAllAsync(ct).ConfigureAwait(false))
             {
                 var epoch = queued.Epoch;
-                VoiceTranslationService.MicrophoneVadGate? gate;
+                MicrophoneVadGate? gate;
                 lock (_routing)
                 {
                     // Frames queued before a mode change, stop or refresh carry an old epoch and
@@ -546,7 +546,7 @@ public sealed class VoiceTranslationService : IVoiceTranslationService, IAsyncDi
     /// under _lifecycle, where _faultScheduled is set, so a frame error from an earlier epoch or
     /// gate cannot stop a newer route.
     /// </summary>
-    private void ScheduleFrameFault(Exception error, int epoch, VoiceTranslationService.MicrophoneVadGate? vad)
+    private void ScheduleFrameFault(Exception error, int epoch, MicrophoneVadGate? vad)
     {
         CancellationTokenSource? session;
         lock (_routing)
@@ -582,7 +582,7 @@ public sealed class VoiceTranslationService : IVoiceTranslationService, IAsyncDi
     private IRealtimeSpeechTranslator? MuteRouting(bool preserveMonitoring = false)
     {
         IRealtimeSpeechTranslator? client;
-        VoiceTranslationService.MicrophoneVadGate? vad;
+        MicrophoneVadGate? vad;
         lock (_routing)
         {
             _sessionRefreshTimer?.Dispose();
@@ -947,7 +947,7 @@ public sealed class VoiceTranslationService : IVoiceTranslationService, IAsyncDi
     {
         // With VAD turned off, _voiceVad stays null and ProcessAsync sends all resampled audio.
         if (!_settings.EnableVad) return;
-        var gate = new VoiceTranslationService.MicrophoneVadGate(_vadFactory(), _settings);
+        var gate = new MicrophoneVadGate(_vadFactory(), _settings);
         try
         {
             lock (_routing)
